@@ -54,9 +54,13 @@ internal static class Program
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // Runs only in the temp copy started by Launch; any other start copies itself out first.
+        // Runs only in the temp copy started by Launch; --uninstall copies itself out first.
         if (args.Length == 1 && args[0] == "--uninstall-run") { MioRemoval.Run(); return; }
-        MioRemoval.Launch();
+        if (args.Length == 1 && args[0] == "--uninstall") { MioRemoval.Launch(); return; }
+        // Any other start hands its launch action to a running copy and ends if that copy took it.
+        string action = args.Length > 0 ? args[0] : "open";
+        if (MioInstance.Forward(action)) return;
+        Application.Run(new Mio(action, recoveryAttempt));
     }
 
     static void Report(Exception ex)
