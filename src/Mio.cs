@@ -259,7 +259,7 @@ internal sealed class Mio : Form {
   bool layingOut;
   /// <summary>
   /// Lays out the main window in 96-DPI units, then scales every top-level and panel child by
-  /// DeviceDpi/96 in one pass. Rerunning re-derives all bounds from constants, so scaling never
+  /// the window's DPI/96 in one pass. Rerunning re-derives all bounds from constants, so scaling never
   /// compounds. Example: at 144 DPI, scale = 1.5 and a 46 px button becomes 69 px.
   /// </summary>
   void LayoutWritingDesk() {
@@ -268,7 +268,8 @@ internal sealed class Mio : Form {
     if (layingOut || practiceAction == null) return;
     layingOut = true;
     try {
-      float scale = DeviceDpi / 96f;
+      // In Dpi scaling mode the current scale dimensions are the window's DPI.
+      float scale = CurrentAutoScaleDimensions.Width / 96f;
       const int content0 = 460;
       // The working width is the client width converted back to 96-DPI units, minus 64 for
       // margins, never below 460. Example: 1200 px at 1.5 scale gives 800 - 64 = 736.
@@ -1265,7 +1266,6 @@ internal sealed class Mio : Form {
     // linger.
     FormClosed+=delegate{StopHealth();coachTimer.Stop();coachTimer.Dispose();HideCoach();privacyJourney.Cancel();instance?.Dispose();DisableShortcut();keyboardListener?.Dispose();tray.Dispose();http.Dispose();if(instructionWindow!=null){instructionWindow.Dispose();instructionWindow=null;}};
     Resize+=delegate{LayoutWritingDesk();};
-    DpiChanged+=delegate{LayoutWritingDesk();};
     RenderSetup();
   }
 }
