@@ -161,7 +161,8 @@ internal sealed class Mio : Form {
   }
 
   const string StartupRegistry = @"Software\Microsoft\Windows\CurrentVersion\Run";
-  const string BaseUrl = "https://mio.quarenor.ai";
+  // The service address; MIO_BASE_URL points Mio at another server, such as a local stand-in.
+  internal static readonly string BaseUrl = Environment.GetEnvironmentVariable("MIO_BASE_URL") ?? "https://mio.quarenor.ai";
   readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mio");
   /// <summary>
   /// Redirects and cookies are off, so the bearer token is only ever sent to BaseUrl itself. The 40
