@@ -260,8 +260,8 @@ internal sealed class Mio : Form {
   bool layingOut;
   /// <summary>
   /// Lays out the main window in 96-DPI units, then scales every top-level and panel child by
-  /// the window's DPI/96 in one pass. Rerunning re-derives all bounds from constants, so scaling never
-  /// compounds. Example: at 144 DPI, scale = 1.5 and a 46 px button becomes 69 px.
+  /// the window's DPI/96 in one pass. Rerunning re-derives all bounds from constants, so scaling
+  /// never compounds. Example: at 144 DPI, scale = 1.5 and a 46 px button becomes 69 px.
   /// </summary>
   void LayoutWritingDesk() {
     // Guards against re-entry, since SetBounds can raise Resize, which calls back here. It also
