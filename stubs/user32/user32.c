@@ -63,13 +63,12 @@ static Queue *find(uint32_t thread) {
     return NULL;
 }
 
-/* Creates the calling thread's queue on first use; nothing is ever waiting in it here. */
-int PeekMessage(MSG *msg, void *window, uint32_t min, uint32_t max, uint32_t remove) {
-    (void)msg; (void)window; (void)min; (void)max; (void)remove;
+/* The calling thread's queue, created on first use; the lock is held. */
+static Queue *own(void) {
     uint32_t thread = GetCurrentThreadId();
-    pthread_mutex_lock(&lock);
-    if (!find(thread)) {
-        Queue *q = calloc(1, sizeof *q);
+    Queue *q = find(thread);
+    if (!q) {
+        q = calloc(1, sizeof *q);
         q->thread = thread;
         pthread_condattr_t attributes;
         pthread_condattr_init(&attributes);
@@ -77,6 +76,14 @@ int PeekMessage(MSG *msg, void *window, uint32_t min, uint32_t max, uint32_t rem
         pthread_cond_init(&q->changed, &attributes);
         q->next = queues; queues = q;
     }
+    return q;
+}
+
+/* Creates the calling thread's queue; nothing is ever waiting in it here. */
+int PeekMessage(MSG *msg, void *window, uint32_t min, uint32_t max, uint32_t remove) {
+    (void)msg; (void)window; (void)min; (void)max; (void)remove;
+    pthread_mutex_lock(&lock);
+    own();
     pthread_mutex_unlock(&lock);
     return 0;
 }
@@ -108,9 +115,8 @@ static int before(const struct timespec *a, const struct timespec *b) {
 /* Blocks until a posted message or a due timer tick; returns 0 for WM_QUIT. */
 int GetMessage(MSG *msg, void *window, uint32_t min, uint32_t max) {
     (void)window; (void)min; (void)max;
-    PeekMessage(msg, NULL, 0, 0, 0);
     pthread_mutex_lock(&lock);
-    Queue *q = find(GetCurrentThreadId());
+    Queue *q = own();
     for (;;) {
         if (q->first) {
             Posted *p = q->first;
@@ -140,9 +146,8 @@ int GetMessage(MSG *msg, void *window, uint32_t min, uint32_t max) {
 
 uintptr_t SetTimer(void *window, uintptr_t id, uint32_t ms, void *callback) {
     (void)window; (void)callback;
-    PeekMessage(NULL, NULL, 0, 0, 0);
     pthread_mutex_lock(&lock);
-    Queue *q = find(GetCurrentThreadId());
+    Queue *q = own();
     Timer *t = q->timers;
     while (t && t->id != id) t = t->next;
     if (!t) { t = calloc(1, sizeof *t); t->id = id; t->next = q->timers; q->timers = t; }
