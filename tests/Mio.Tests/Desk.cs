@@ -47,6 +47,13 @@ public sealed class Service : IDisposable
 
     public string Folder { get { return Path.Combine(Data, "Mio"); } }
 
+    /// <summary>Starts over with an empty Mio folder, as the install step of a first start leaves it.</summary>
+    public void EmptyFolder()
+    {
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        Directory.CreateDirectory(Folder);
+    }
+
     public string Page(string address) { return Task.Run(() => http.GetStringAsync(address)).Result; }
 
     /// <summary>A fresh one-time code from the sign-in page, for a new account.</summary>
@@ -88,9 +95,7 @@ sealed class Desk : IDisposable
     public Desk(Service service)
     {
         this.service = service;
-        // An empty Mio folder, as the install step of a first start leaves it.
-        if (Directory.Exists(service.Folder)) Directory.Delete(service.Folder, true);
-        Directory.CreateDirectory(service.Folder);
+        service.EmptyFolder();
         Window = new Mio("open");
         var key = (typeof(Form).GetField("ShownEvent", BindingFlags.NonPublic | BindingFlags.Static) ?? typeof(Form).GetField("EVENT_SHOWN", BindingFlags.NonPublic | BindingFlags.Static)).GetValue(null);
         var events = (EventHandlerList)typeof(Component).GetProperty("Events", Inside).GetValue(Window);
