@@ -43,7 +43,7 @@ internal sealed class MioRecovery : IDisposable
         }
     }
 
-    void Write(string state) {
+    bool Write(string state) {
         try {
             // Write to a temp file and swap it in so the watchdog never reads a half-written
             // state.
@@ -51,15 +51,17 @@ internal sealed class MioRecovery : IDisposable
             File.WriteAllText(temp, state);
             if (File.Exists(file)) File.Replace(temp, file, null);
             else File.Move(temp, file);
-        } catch { }
+            return true;
+        } catch { return false; }
     }
 
     public void Dispose() {
         lock (gate) {
-            // Stop is written once; later Beat calls see the flag and do nothing.
+            // Stop is written once; later Beat calls see the flag and do nothing. The watchdog
+            // may be reading the file at that moment, so a failed write is tried again.
             if (stopped) return;
             stopped = true;
-            Write("stop");
+            for (int tries = 1; !Write("stop") && tries < 20; tries++) Thread.Sleep(50);
         }
     }
 
