@@ -762,13 +762,13 @@ internal sealed class Mio : Form {
   }
   void CloseInstruction(){ if(instructionWindow!=null){instructionWindow.Dispose();instructionWindow=null;} }
   /// <summary>
-  /// Revokes on the server first. Local state is cleared only when that succeeds, so a failed
-  /// revoke leaves this computer connected.
+  /// Revokes on the server first. Local state is cleared only when that succeeds or the server
+  /// says the token is already revoked, so a failed revoke leaves this computer connected.
   /// </summary>
   async Task Disconnect(){
     inviteBalloon=false;promptedAccount="";
     if(busy||practiceBusy||connecting) return;
-    try{ if(token.Length>0) await Request(new{action="disconnect"},true); if(File.Exists(TokenPath)) File.Delete(TokenPath); token=""; connectionValid=false; CloseInstruction(); code.Clear(); fallbackVisible=false; DisableShortcut(); RenderSetup(); status.Text="This computer is disconnected. Your instruction stays saved in your account."; ShowSetup(); }
+    try{ if(token.Length>0) try{ await Request(new{action="disconnect"},true); }catch(AuthenticationRequiredException){} if(File.Exists(TokenPath)) File.Delete(TokenPath); token=""; connectionValid=false; CloseInstruction(); code.Clear(); fallbackVisible=false; DisableShortcut(); RenderSetup(); status.Text="This computer is disconnected. Your instruction stays saved in your account."; ShowSetup(); }
     catch { Notify("Could not revoke this connection. Check your internet and try again."); }
   }
   void Notify(string message){ tray.ShowBalloonTip(5000,"Mio",message,ToolTipIcon.Info); status.Text=message; }
