@@ -528,8 +528,8 @@ internal sealed class Mio : Form {
       finally { pending=false; refresh(); }
     };
     // Closing only hides the window so its state survives. It is really closed only while Mio is
-    // quitting.
-    form.FormClosing += delegate(object sender, FormClosingEventArgs e){ if(!quitting){ e.Cancel=true; form.Hide(); }};
+    // quitting or Windows is shutting down.
+    form.FormClosing += delegate(object sender, FormClosingEventArgs e){ if(!quitting&&e.CloseReason!=CloseReason.WindowsShutDown){ e.Cancel=true; form.Hide(); }};
     refresh();
     // Fits the window to the current screen's work area after controls exist. Example: a 1366×768
     // work area gives 900×650 capped to min(900,1316) × min(650,688).
