@@ -67,8 +67,9 @@ internal sealed class MioRecovery : IDisposable
 
     internal static void StopAll() {
         // Overwrites every heartbeat with "stop" so all watchdogs exit instead of relaunching
-        // during removal.
-        try { foreach (string heartbeat in Directory.GetFiles(DirectoryPath, "*.heartbeat")) File.WriteAllText(heartbeat, "stop"); }
+        // during removal. A watchdog may be reading its file at that moment, so a failed write is
+        // tried again and the other files are still written.
+        try { foreach (string heartbeat in Directory.GetFiles(DirectoryPath, "*.heartbeat")) for (int tries = 1; tries <= 20; tries++) try { File.WriteAllText(heartbeat, "stop"); break; } catch { Thread.Sleep(50); } }
         catch { }
     }
 
