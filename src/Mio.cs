@@ -95,8 +95,7 @@ internal sealed class Mio : Form {
     healthTimer.Start(); Microsoft.Win32.SystemEvents.PowerModeChanged += PowerChanged; Microsoft.Win32.SystemEvents.SessionEnding += SessionEnding;
   }
   /// <summary>
-  /// Re-installs the backtick keyboard hook. The reason is not shown by this code, but the hook is
-  /// refreshed periodically.
+  /// Re-installs the backtick keyboard hook; the health timer calls it every 30 seconds.
   /// </summary>
   void RearmBacktick() {
     // Does nothing while recording a shortcut or quitting, so a refresh cannot re-enable the key
@@ -134,8 +133,8 @@ internal sealed class Mio : Form {
     try { BeginInvoke((Action)delegate { if (IsDisposed) return; CancelRewrite(); CancelPractice(); if (e.Mode == Microsoft.Win32.PowerModes.Resume) { if (connectionValid) Register(); nextConnectionCheck = 0; } }); } catch { }
   }
   /// <summary>
-  /// At session end only recovery is released, presumably so it does not try to restart Mio while
-  /// Windows logs off.
+  /// At session end only recovery is released, so the watchdog does not restart Mio while Windows
+  /// logs off.
   /// </summary>
   void SessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e) { recovery?.Dispose(); }
   /// <summary>
@@ -641,7 +640,7 @@ internal sealed class Mio : Form {
     base.WndProc(ref m);
   }
   /// <summary>
-  /// Called from the keyboard listener, likely off the UI thread. Only one shortcut may be queued
+  /// Called from the keyboard listener's thread. Only one shortcut may be queued
   /// at a time; others are dropped, not queued.
   /// </summary>
   void QueueShortcut(bool practice, IntPtr target, long when) {
