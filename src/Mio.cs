@@ -63,7 +63,7 @@ internal sealed class Mio : Form {
 
   readonly System.Windows.Forms.Timer healthTimer = new System.Windows.Forms.Timer { Interval = 2000 };
   readonly Stopwatch healthClock = Stopwatch.StartNew();
-  readonly int ownPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+  readonly int ownPid = Process.GetCurrentProcess().Id;
   MioRecovery recovery;
   double nextConnectionCheck, nextHookRefresh;
   bool connectionRetryNeeded;
@@ -92,7 +92,7 @@ internal sealed class Mio : Form {
         if (!connectionValid || connectionRetryNeeded) await ValidateSetup(false); } };
     // These are static SystemEvents handlers. StopHealth must detach them, or the disposed form
     // stays reachable and keeps receiving them.
-    healthTimer.Start(); Microsoft.Win32.SystemEvents.PowerModeChanged += PowerChanged; Microsoft.Win32.SystemEvents.SessionEnding += SessionEnding;
+    healthTimer.Start(); SystemEvents.PowerModeChanged += PowerChanged; SystemEvents.SessionEnding += SessionEnding;
   }
   /// <summary>
   /// Re-installs the backtick keyboard hook; the health timer calls it every 30 seconds.
@@ -118,25 +118,25 @@ internal sealed class Mio : Form {
   /// events, then cancel anything in flight.
   /// </summary>
   void StopHealth() {
-    healthTimer.Stop(); healthTimer.Dispose(); Microsoft.Win32.SystemEvents.PowerModeChanged -= PowerChanged; Microsoft.Win32.SystemEvents.SessionEnding -= SessionEnding;
+    healthTimer.Stop(); healthTimer.Dispose(); SystemEvents.PowerModeChanged -= PowerChanged; SystemEvents.SessionEnding -= SessionEnding;
     recovery?.Dispose(); CancelRewrite(); CancelPractice();
   }
   /// <summary>
   /// Raised on a SystemEvents thread, so all work is marshalled to the UI thread. BeginInvoke can
   /// throw once the handle is being destroyed, which is why it is wrapped.
   /// </summary>
-  void PowerChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e) {
+  void PowerChanged(object sender, PowerModeChangedEventArgs e) {
     if (IsDisposed || !IsHandleCreated) return;
     // Any rewrite or practice running across sleep is cancelled; its window, selection and
     // clipboard state may be stale. On resume the shortcut is re-registered and the next health
     // tick revalidates at once, because nextConnectionCheck is reset to 0.
-    try { BeginInvoke((Action)delegate { if (IsDisposed) return; CancelRewrite(); CancelPractice(); if (e.Mode == Microsoft.Win32.PowerModes.Resume) { if (connectionValid) Register(); nextConnectionCheck = 0; } }); } catch { }
+    try { BeginInvoke((Action)delegate { if (IsDisposed) return; CancelRewrite(); CancelPractice(); if (e.Mode == PowerModes.Resume) { if (connectionValid) Register(); nextConnectionCheck = 0; } }); } catch { }
   }
   /// <summary>
   /// At session end only recovery is released, so the watchdog does not restart Mio while Windows
   /// logs off.
   /// </summary>
-  void SessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e) { recovery?.Dispose(); }
+  void SessionEnding(object sender, SessionEndingEventArgs e) { recovery?.Dispose(); }
   /// <summary>
   /// A snapshot of one selection: the focused element, a cloned range, the selected text and the
   /// foreground window. Same compares all four.
@@ -660,7 +660,7 @@ internal sealed class Mio : Form {
   /// captured before sending, so a reply that arrives after an account switch is discarded instead
   /// of applied.
   /// </summary>
-  async Task<Dictionary<string,object>> Request(object body, bool auth, System.Threading.CancellationToken cancellation = default(System.Threading.CancellationToken)) {
+  async Task<Dictionary<string,object>> Request(object body, bool auth, CancellationToken cancellation = default(CancellationToken)) {
     string requestToken = token;
     using(var req=new HttpRequestMessage(HttpMethod.Post,BaseUrl+"/api/desktop")){
       // A round trip through the serializer turns an anonymous object into a dictionary so

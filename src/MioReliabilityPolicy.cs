@@ -42,7 +42,7 @@ internal static class MioReliabilityPolicy
 internal sealed class MioWorkGate<T>
 {
     Task<T> pending;
-    internal async Task<T> Run(Func<T> work, int timeoutMs, System.Threading.CancellationToken cancellation) {
+    internal async Task<T> Run(Func<T> work, int timeoutMs, CancellationToken cancellation) {
         cancellation.ThrowIfCancellationRequested();
         if (pending != null && !pending.IsCompleted) throw new TimeoutException("The editor is still responding. Try again in a moment.");
         Task<T> task = Task.Run(work);
