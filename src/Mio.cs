@@ -270,10 +270,10 @@ internal sealed class Mio : Form {
     try {
       // In Dpi scaling mode the current scale dimensions are the window's DPI.
       float scale = CurrentAutoScaleDimensions.Width / 96f;
-      const int content0 = 460;
+      const int minimumWidth = 460;
       // The working width is the client width converted back to 96-DPI units, minus 64 for
       // margins, never below 460. Example: 1200 px at 1.5 scale gives 800 - 64 = 736.
-      int width = Math.Max(content0, (int)(content.ClientSize.Width / scale) - 64);
+      int width = Math.Max(minimumWidth, (int)(content.ClientSize.Width / scale) - 64);
       // Below 650 logical pixels the two-column grid becomes one column. Example: width 736 gives
       // column = (736 - 16) / 2 = 360.
       int left = 28; bool stacked = width < 650; int column = (width - 16) / 2;
@@ -322,14 +322,14 @@ internal sealed class Mio : Form {
       foreach (Control c in content.Controls) if (c is Label && c.Text.StartsWith("Mio keeps running")) c.SetBounds(left, after + (stacked ? 285 : 235), width, 48);
       // The logical scroll height ends 300 px (350 stacked) below the active panel, enough to
       // reach the last footer label.
-      int endActual = after + (stacked ? 350 : 300);
+      int scrollHeight = after + (stacked ? 350 : 300);
       // Only known top-level controls are scaled. The logo and wordmark are left at their
       // positions, and panel children are scaled through their panel.
       if (scale != 1) foreach (Control c in content.Controls)
         if (c == heading || c == intro || c == stepLabel || c == connectPanel || c == readyPanel || c == practicePanel || c == planSummary || c == status || c is Button || (c is Label && c.Text.StartsWith("Mio keeps running")))
           { c.SetBounds((int)(c.Left*scale), (int)(c.Top*scale), (int)(c.Width*scale), (int)(c.Height*scale));
             if (c == readyPanel || c == connectPanel || c == practicePanel) foreach (Control r in c.Controls) r.SetBounds((int)(r.Left*scale), (int)(r.Top*scale), (int)(r.Width*scale), (int)(r.Height*scale)); }
-      content.AutoScrollMinSize = new Size(0, (int)(endActual * scale));
+      content.AutoScrollMinSize = new Size(0, (int)(scrollHeight * scale));
       content.ResumeLayout();
       content.AutoScrollPosition = new Point(Math.Abs(oldScroll.X), Math.Abs(oldScroll.Y));
     } finally { layingOut = false; }
@@ -434,7 +434,7 @@ internal sealed class Mio : Form {
   /// </summary>
   async Task RefreshPlan() {
     if (checking||token.Length==0) return; checking=true;
-    try { var status = await Request(new { action = "status" }, true); if (!IsDisposed) UpdatePlan(status); }
+    try { var plan = await Request(new { action = "status" }, true); if (!IsDisposed) UpdatePlan(plan); }
     catch { if (!IsDisposed) planSummary.Text = "Your plan is available in My plan & rewrites."; }
     finally { checking=false; }
   }
@@ -781,8 +781,8 @@ internal sealed class Mio : Form {
     try{
       var focus=AutomationElement.FocusedElement; if(focus==null||focus.Current.IsPassword||!focus.Current.IsEnabled||focus.Current.ProcessId==Process.GetCurrentProcess().Id) return null;
       var process=Process.GetProcessById(focus.Current.ProcessId).ProcessName.ToLowerInvariant(); if(process.Contains("terminal")||process=="cmd"||process=="powershell"||process=="pwsh") return null;
-      object loop; TextPattern pattern; if(!focus.TryGetCurrentPattern(TextPattern.Pattern,out loop)){return null;}
-      pattern=(TextPattern)loop; var ranges=pattern.GetSelection(); if(ranges.Length!=1) return null;
+      object textPattern; TextPattern pattern; if(!focus.TryGetCurrentPattern(TextPattern.Pattern,out textPattern)){return null;}
+      pattern=(TextPattern)textPattern; var ranges=pattern.GetSelection(); if(ranges.Length!=1) return null;
       // GetText(6001) asks for one character over the limit so longer selections are detected and
       // refused.
       var range=ranges[0]; string text=range.GetText(6001); if(string.IsNullOrWhiteSpace(text)||text.Length>6000) return null;
