@@ -450,7 +450,6 @@ internal sealed class Mio : Form {
     string account=token;
     var form = new Form { Text = "My instruction · Mio", ClientSize = new Size(Math.Min(900,Screen.FromControl(this).WorkingArea.Width-50),Math.Min(650,Screen.FromControl(this).WorkingArea.Height-80)), MinimumSize = new Size(560,420), AutoScroll=true, AutoScrollMinSize=new Size(900,650), StartPosition = FormStartPosition.CenterScreen, BackColor = Color.FromArgb(248,247,243), Font = new Font("Segoe UI",10), Icon = Icon, AutoScaleMode=AutoScaleMode.Dpi };
     instructionWindow = form;
-    var ink = Color.FromArgb(40,64,51);
     var h = new Label(); h.Text="Your words. Your way."; h.Font=new Font("Georgia",28); h.ForeColor=ink; h.SetBounds(28,24,830,55); form.Controls.Add(h);
     var s = new Label(); s.Text="Let Auto find the right tone. Or choose a style and make it your own."; s.ForeColor=ink; s.SetBounds(30,88,830,30); form.Controls.Add(s);
     var promptHeading = new Label(); promptHeading.Text="01  START WITH A FAVORITE"; promptHeading.ForeColor=ink; promptHeading.SetBounds(30,142,330,26); form.Controls.Add(promptHeading);
@@ -1004,8 +1003,7 @@ internal sealed class Mio : Form {
   string[] PrivacyWords() {
     if (!File.Exists(PrivateWordsPath)) return new string[0];
     try {
-      byte[] protected_=File.ReadAllBytes(PrivateWordsPath);
-      byte[] data=ProtectedData.Unprotect(protected_,null,DataProtectionScope.CurrentUser);
+      byte[] data=ProtectedData.Unprotect(File.ReadAllBytes(PrivateWordsPath),null,DataProtectionScope.CurrentUser);
       return json.Deserialize<string[]>(Encoding.UTF8.GetString(data));
     } catch { throw new InvalidOperationException("Mio couldn’t unlock your private words. Nothing was sent. Open Privacy protection and try again."); }
   }

@@ -116,8 +116,7 @@ internal sealed class MioRecovery : IDisposable
                     // After 60 seconds with a heartbeat fresher than 5 seconds the app is healthy,
                     // so the retry count resets.
                     if (elapsed >= 60 && elapsed - lastObserved < 5) attempts = 0;
-                    int current = attempts;
-                    var action = MioReliabilityPolicy.Decide(true, running, sameProcess, elapsed, elapsed - lastObserved, justWoke, current);
+                    var action = MioReliabilityPolicy.Decide(true, running, sameProcess, elapsed, elapsed - lastObserved, justWoke, attempts);
                     try {
                         if (action == MioRecoveryAction.Stop) return;
                         if (action == MioRecoveryAction.Replace) {
@@ -133,7 +132,7 @@ internal sealed class MioRecovery : IDisposable
                             if (!File.Exists(file) || File.ReadAllText(file) == "stop") return;
                             // The next attempt number goes to the new instance, which starts its
                             // own watchdog with it.
-                            Process.Start(new ProcessStartInfo(launcher, "--recovery-start " + (current + 1).ToString()) { UseShellExecute = false, CreateNoWindow = true });
+                            Process.Start(new ProcessStartInfo(launcher, "--recovery-start " + (attempts + 1).ToString()) { UseShellExecute = false, CreateNoWindow = true });
                             return;
                         }
                     } finally { if (process != null) process.Dispose(); }

@@ -90,8 +90,7 @@ internal static class MioRemoval
             Button cancel = new Button { Left = 276, Top = 196, Width = 230, Height = 40, Text = french ? "Annuler" : "Cancel", DialogResult = DialogResult.Cancel };
             form.Controls.Add(remove); form.Controls.Add(cancel); form.CancelButton = cancel;
             remove.Click += async (s, e) => {
-                Button button = (Button)s;
-                cancel.Enabled = downloads.Enabled = button.Enabled = false; form.ControlBox = false; text.Text = french ? "Suppression en cours…" : "Removing Mio…";
+                cancel.Enabled = downloads.Enabled = remove.Enabled = false; form.ControlBox = false; text.Text = french ? "Suppression en cours…" : "Removing Mio…";
                 List<string> errors;
                 // Controls are disabled before the await, so the dialog cannot be closed or
                 // clicked twice mid-removal.
