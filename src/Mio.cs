@@ -367,10 +367,10 @@ internal sealed class Mio : Form {
   }
   /// <summary>
   /// Shows and activates the window even when it was started minimised and hidden from the taskbar
-  /// in background mode. The desk is laid out again once the window shows, because panels read as
-  /// hidden while their window is.
+  /// in background mode. The setup is rendered again once the window shows, because panels and
+  /// buttons read as hidden while their window is.
   /// </summary>
-  void ShowSetup() { RenderSetup(); ShowInTaskbar = true; Show(); LayoutWritingDesk(); WindowState = FormWindowState.Normal; Activate(); BringToFront(); }
+  void ShowSetup() { RenderSetup(); ShowInTaskbar = true; Show(); RenderSetup(); WindowState = FormWindowState.Normal; Activate(); BringToFront(); }
   /// <summary>
   /// The window is hidden, not closed; Mio keeps running in the tray.
   /// </summary>
